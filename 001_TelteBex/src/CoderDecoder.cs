@@ -9,7 +9,7 @@ namespace TelteBex {
 
         // Enum Type
         public enum EncoderType {
-            AES, DES, RC2, TripleDES, RSA, MD5, SHA1, SHA256, SHA384, SHA512
+            AES, DES, RC2, TripleDES, RSA, MD5, SHA1, SHA256, SHA384, SHA512, DEFAULT = AES
         }
 
         // To Encrypt or Decrypt

@@ -11,8 +11,8 @@ namespace TelteBex
 
     public class EncryptDecryptObj : IDisposable
     {
-        private string IV = "REPLACE_WITH_BASE64_IV";
-        private string Key = "REPLACE_WITH_BASE64_KEY";
+        private string IV = "AOFUi+gpai+fBgaATp4RmQ==";
+        private string Key = "slD34wKROgM9tErROwIiCttCAN2EBdyInAJqa86oyMw=";
         private CoderDecoder.EncoderType Type;
         CoderDecoder.Encoder coder = null;
         private string _productId = null;
@@ -49,10 +49,12 @@ namespace TelteBex
             {
                 IV = InitialVector;
                 Key = AppliedKey;
+                Type = encoderType;
                 coder = new CoderDecoder.Encoder(Type, IV, Key);
             }
             else if (encoderType != this.Type)
             {
+                Type = encoderType;
                 coder = new CoderDecoder.Encoder(Type,null,null);
                 coder.GenerateKey(Type);
             }

@@ -562,14 +562,14 @@ namespace welvitra
                 String strDecodedString = string.Empty;
                 // The key file is looked up next to the executable, not in the working directory.
                 String strEncodedFilePath = AppDomain.CurrentDomain.BaseDirectory + @"\welvitra.enc";
-                ServiceResult encoderesult = encryptDecryptObj.decryptFile(strEncodedFilePath, ref strDecodedString, null, true);
+                ServiceResult encoderesult = encryptDecryptObj.decryptFile(strEncodedFilePath, out strDecodedString, null, true);
                 if (g_DumpLog)
                 {
                     MessageBox.Show("strEncodedFilePath="+ strEncodedFilePath+", result.retcode=" + encoderesult.RetCode);
                 }
                 // Keys are used only when the decrypted file reports exactly this product ID. The
                 // comparison is ordinal and case-sensitive.
-                if ((encoderesult.RetCode == ErrorCode.SUCCESS) && encryptDecryptObj.ProductID.Equals("PPKey for MS Bing TTS"))
+                if ((encoderesult.RetCode == (int)TaltaLinStatus.SUCCESS) && encryptDecryptObj.ProductID.Equals("PPKey for MS Bing TTS"))
                 {
                     Int32 nKeyCount = encryptDecryptObj.KeyList.Count;
                     if (nKeyCount > 0)

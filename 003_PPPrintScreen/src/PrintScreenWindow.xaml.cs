@@ -11,6 +11,7 @@ using System.Windows.Media.Imaging;
 using System.Drawing.Imaging;
 using System.Windows.Threading;
 using System.IO;
+using PPJr8;
 
 
 namespace PPPrintScreen
@@ -427,7 +428,7 @@ namespace PPPrintScreen
 
                         string CapFilePath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\SollaNo\\PPPrintScreen\\ScrCapture.ini";
                         IniFile CapFile = new IniFile(CapFilePath);
-                        CapFile.Write("EntireScreenImagePath", _CaptureEntireScreenImagePath, "Screen Image Capture");
+                        CapFile.IniWriteValue("Screen Image Capture", "EntireScreenImagePath", _CaptureEntireScreenImagePath);
 
                         // The region is stored in device pixels and truncated to whole numbers for
                         // the INI. Example: LeftBorder 101 at ratio 1.5 gives 151.5, written as
@@ -442,10 +443,10 @@ namespace PPPrintScreen
                         int nWidth = (int)_CaptureScreenWidthHeight.X;
                         int nHeight = (int)_CaptureScreenWidthHeight.Y;
 
-                        CapFile.Write("Left", nLeft.ToString(), "Screen Image Capture");
-                        CapFile.Write("Top", nTop.ToString(), "Screen Image Capture");
-                        CapFile.Write("Width", nWidth.ToString(), "Screen Image Capture");
-                        CapFile.Write("Height", nHeight.ToString(), "Screen Image Capture");
+                        CapFile.IniWriteValue("Screen Image Capture", "Left", nLeft.ToString());
+                        CapFile.IniWriteValue("Screen Image Capture", "Top", nTop.ToString());
+                        CapFile.IniWriteValue("Screen Image Capture", "Width", nWidth.ToString());
+                        CapFile.IniWriteValue("Screen Image Capture", "Height", nHeight.ToString());
 
                         while (false == System.IO.File.Exists(_CaptureEntireScreenImagePath))
                         {

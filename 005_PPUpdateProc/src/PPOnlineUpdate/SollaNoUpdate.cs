@@ -130,6 +130,9 @@ namespace PPOnlineUpdate
         private void Update()
         {
             WriteLog("Update");
+            if (RunNextUpdate() == true)
+                return;
+
             int iNextUpdateCompare = DateTime.Compare(DateTime.Now, mOnlineUpdateData.NextUpdateTime);
 
             if (iNextUpdateCompare < 0)

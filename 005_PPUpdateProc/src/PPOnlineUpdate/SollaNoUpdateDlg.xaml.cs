@@ -105,6 +105,7 @@ namespace PPOnlineUpdate
             {
                     mOnlineUpdateData.isNextInstall = true;          // 取消目前的更新, 但下次可以重新開啟並直接安裝
                     mOnlineUpdateData.strFilePath = this.m_SetupFilePath;
+                    GetMainWin().ApplyUpdateSetting(mOnlineUpdateData);
             }
             this.Close();
         }

@@ -140,7 +140,7 @@ namespace TelteBex
                 result.RetCode = -9999;
                 result.Success = false;
                 if (envirObj != null) WSLog.WriteLog(envirObj, "TelteBex", LOG_LEVEL.LL_SERIUS_ERROR,
-                    string.Format("加密錯誤, 原因 : {0}\r\n{1}", ex.Message, ex.StackTrace)
+                    string.Format("解密錯誤, 原因 : {0}\r\n{1}", ex.Message, ex.StackTrace)
                 );
 
                 decryptedContent = null;
@@ -434,7 +434,7 @@ namespace TelteBex
 
                 //寫檔錯誤
                 if (envirObj != null) WSLog.WriteLog(envirObj, "TelteBex", LOG_LEVEL.LL_SERIUS_ERROR,
-                        string.Format("無法寫出加密內容, 原因 : {0}\r\n{1}", ex.Message, ex.StackTrace)
+                        string.Format("無法寫出解密內容, 原因 : {0}\r\n{1}", ex.Message, ex.StackTrace)
                     );
             }
 

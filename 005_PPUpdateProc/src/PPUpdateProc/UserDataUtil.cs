@@ -88,7 +88,7 @@ namespace PPUpdateProc
             try
             {
                 if (File.Exists(BackupPath))
-                    File.Replace(BackupPath, objPath, null);
+                    File.Replace(objPath, BackupPath, null);
                 else
                     File.Copy(objPath, BackupPath);
             }
@@ -113,16 +113,16 @@ namespace PPUpdateProc
             }
             catch (System.UnauthorizedAccessException )
             {
-                File.Replace(objPath, BackupPath, null);
+                File.Replace(BackupPath, objPath, null);
             }
             catch (System.ObjectDisposedException )
             {
-                File.Replace(objPath, BackupPath, null);
+                File.Replace(BackupPath, objPath, null);
             }
             catch (System.IO.IOException )
             {
                 if (File.Exists(objPath))
-                    File.Replace(objPath, BackupPath, null);
+                    File.Replace(BackupPath, objPath, null);
                 else
                     File.Copy(BackupPath, objPath);
             }

@@ -116,6 +116,7 @@ public class TelteBexTests : IDisposable
 
         var error = Assert.Throws<TaltaLin>(() => encoder.Decrypt(EncoderType.AES, cipher.Take(5).ToArray()));
         Assert.Equal(TaltaLinStatus.CryptographicException, error.ResponseStatus);
+        Assert.StartsWith("密碼編譯服務供應者", ((Exception)error).Message);
     }
 
     [Fact]
@@ -135,8 +136,10 @@ public class TelteBexTests : IDisposable
         {
             File.WriteAllBytes(file, bytes);
             bool fileBom = !bom, streamBom = !bom;
+            var stream = new MemoryStream(bytes);
             Assert.Equal(expected.WebName, Utility.GetEncoding(file, ref fileBom).WebName);
-            Assert.Equal(expected.WebName, Utility.GetEncoding(new MemoryStream(bytes), ref streamBom).WebName);
+            Assert.Equal(expected.WebName, Utility.GetEncoding(stream, ref streamBom).WebName);
+            Assert.Equal(bytes[0], stream.ReadByte());
             Assert.Equal(bom, fileBom);
             Assert.Equal(bom, streamBom);
         }

@@ -164,7 +164,7 @@ namespace TelteBex {
                             }
                             break;
                         default:
-                            break;
+                            throw new TaltaLin(TaltaLinStatus.ARG_ERROR, "參數錯誤");
                     }
                 } catch (System.PlatformNotSupportedException emsg) {
                     throw new TaltaLin(TaltaLinStatus.NotSupportedPlatform, "目前平台沒有支援的金鑰大小 : " + emsg.Message);
@@ -273,7 +273,7 @@ namespace TelteBex {
                             }
                             break;
                         default:
-                            break;
+                            throw new TaltaLin(TaltaLinStatus.ARG_ERROR, "參數錯誤");
                     }
                 } catch (System.PlatformNotSupportedException emsg) {
                     throw new TaltaLin(TaltaLinStatus.NotSupportedPlatform, "目前平台沒有支援的金鑰大小 : " + emsg.Message);

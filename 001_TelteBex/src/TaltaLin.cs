@@ -6,7 +6,7 @@ namespace TelteBex {
         public TaltaLinStatus ResponseStatus {
             get { return status; }
         }
-        public string Message {
+        public override string Message {
             get {
                 return this._msg;
             }

@@ -72,7 +72,7 @@ namespace TelteBex
             {
                 try
                 {
-                    using (StreamReader reader = new StreamReader(stream, new UTF8Encoding(false, true)))
+                    using (StreamReader reader = new StreamReader(stream, new UTF8Encoding(false, true), true, 1024, true))
                     {
                         reader.ReadLine();
                         r = reader.CurrentEncoding;
@@ -86,6 +86,7 @@ namespace TelteBex
                 {
                     r = new UTF8Encoding(false);
                 }
+                stream.Seek(0, SeekOrigin.Begin);
             }
             return r;
         }
@@ -141,6 +142,9 @@ namespace TelteBex
                     break;
                 case (int)TaltaLinStatus.ARG_ERROR:
                     errMessage = "參數錯誤";
+                    break;
+                case (int)TaltaLinStatus.NotSupportedPlatform:
+                    errMessage = "目前平台沒有支援的金鑰大小";
                     break;
                 case (int)TaltaLinStatus.CryptographicException:
                     errMessage = "密碼編譯服務供應者 (CSP) 無法取得-或-金鑰已損毀，可能產生無效的資料流填補";

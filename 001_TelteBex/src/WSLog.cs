@@ -62,7 +62,7 @@ namespace TelteBex
                         sw = File.AppendText(sLogFileName);
                         string prefix = "(str)";
                         prefix = prefix.Replace("str", llLogLevel.ToString());
-                        sw.WriteLine("{0} {1} {2}", DateTime.Now.ToString("[yyyy/MM/dd hh:mm:ss:fff]"), prefix, LogStr);
+                        sw.WriteLine("{0} {1} {2}", DateTime.Now.ToString("[yyyy/MM/dd HH:mm:ss:fff]"), prefix, LogStr);
                         sw.Flush();
                         if (sw != null) { sw.Close(); }
                     }

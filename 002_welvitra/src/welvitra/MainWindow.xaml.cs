@@ -45,8 +45,8 @@ namespace welvitra
         public const int WELVITRA_ERR_API_KEY_NOT_FOUND = -9992;
         public const int WELVITRA_ERR_FAILED_REQUEST_DUE_TO_TOO_LARGE_CONTENT = -9991;
         /// <summary>
-        /// HWND_BROADCAST posts the message to every top-level window. That includes this process's
-        /// own window, which is how both start and abort requests arrive.
+        /// HWND_BROADCAST posts the message to every top-level window, which is how an abort request
+        /// reaches the speaking instance. A start request goes to this process's own window only.
         /// </summary>
         public const int HWND_BROADCAST = (int)0xffff;
         public const int ACTIONTYPE_NONE = 0;
@@ -141,7 +141,7 @@ namespace welvitra
                 g_delayTTSTimer = new DispatcherTimer();
                 g_delayTTSTimer.Tick += new EventHandler(g_delayTTSTimer_Tick);
                 // The 10 ms timer moves the real work out of Loaded. Loaded can then return, and
-                // the window is hidden before any broadcast goes out.
+                // the window is hidden before any request goes out.
                 g_delayTTSTimer.Interval = TimeSpan.FromMilliseconds(10);
                 g_delayTTSTimer.IsEnabled = true;
 
@@ -215,8 +215,8 @@ namespace welvitra
         }
 
         /// <summary>
-        /// This runs once after startup. It builds the voice table and then broadcasts the request,
-        /// which comes back to WndProc.
+        /// This runs once after startup. It builds the voice table and then posts the request to its
+        /// own window, where WndProc takes it.
         /// </summary>
         private void g_delayTTSTimer_Tick(object sender, EventArgs e)
         {
@@ -304,7 +304,7 @@ namespace welvitra
                 // shared by every run and deleted after playback ends or is aborted.
                 g_strTargetAudioFilePath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
                 g_strTargetAudioFilePath += @"\welvitra.wav";
-                PostMessage((IntPtr)HWND_BROADCAST, START_TTS_CMD, 0, 0);
+                PostMessage(new WindowInteropHelper(this).Handle, START_TTS_CMD, 0, 0);
                 break;
 
                 case ACTIONTYPE_ABORT_PLAYING_TTS:

@@ -113,4 +113,23 @@ public class PPUpdateProcTests : IDisposable
             Enum.GetValues<PPI18N.Lang>().Select(PPI18N.LangEnumToLangID));
         Assert.Equal(1033, PPI18N.LangEnumToLangID((PPI18N.Lang)42));
     }
+
+    [Fact]
+    public void CopyFolderCopiesFilesInSubfoldersItHasToCreate()
+    {
+        string source = Directory.CreateDirectory(Path.Combine(folder, "source", "nested")).Parent.FullName;
+        File.WriteAllText(Path.Combine(source, "nested", "a.txt"), "nested");
+        string dest = Directory.CreateDirectory(Path.Combine(folder, "dest")).FullName;
+        UserDataUtil.CopyFolder(source, dest);
+        Assert.Equal("nested", File.ReadAllText(Path.Combine(dest, "nested", "a.txt")));
+    }
+}
+
+// UserDataUtil takes the user data folder from the program's App class, which is WPF's.
+namespace PPUpdateProc
+{
+    static class App
+    {
+        public static string UserDataFolder = "";
+    }
 }

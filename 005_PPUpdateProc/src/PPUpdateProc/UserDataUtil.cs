@@ -198,6 +198,7 @@ namespace PPUpdateProc
                 {
                     string name = Path.GetFileName(folder);
                     string dest = Path.Combine(destFolder, name);
+                    Directory.CreateDirectory(dest);
                     CopyFolder(folder, dest);//构建目标路径，递归复制文件  
                 }
             }

@@ -85,6 +85,9 @@ namespace Sollano.Update
                 worker.IsBackground = true;
                 worker.Start();
                 started.WaitOne();
+                // A check that did not start has freed the key once its thread has ended.
+                if (m_StartCode != 1)
+                    worker.Join();
             }
             return m_StartCode;
         }

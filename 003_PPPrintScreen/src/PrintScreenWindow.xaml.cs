@@ -209,7 +209,7 @@ namespace PPPrintScreen
 
             do
             {
-                retPath = folder + "\\ScreenShot_" + DateTime.Now.ToString("yyyyMMdd_hhmmss") + ".bmp";
+                retPath = folder + "\\ScreenShot_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".bmp";
 
                 index++;
             }
@@ -255,6 +255,10 @@ namespace PPPrintScreen
         private void Window_MouseMove(object sender, MouseEventArgs e)
         {
             Point curMousePos = e.GetPosition(this);
+            // With the mouse captured the cursor can reach a screen left of or above the overlay;
+            // the selection then stops at the overlay's edge.
+            curMousePos.X = Math.Max(0, curMousePos.X);
+            curMousePos.Y = Math.Max(0, curMousePos.Y);
             int diffX = (int)(curMousePos.X - mouseDownPos.X);
             int diffY = (int)(curMousePos.Y - mouseDownPos.Y);
 
@@ -321,6 +325,8 @@ namespace PPPrintScreen
                 OptionPanel.UpdateLayout();
 
                 Point MouseUp = e.GetPosition(this);
+                MouseUp.X = Math.Max(0, MouseUp.X);
+                MouseUp.Y = Math.Max(0, MouseUp.Y);
 
                 // The OK/Cancel panel is placed by drag direction. It goes near the release corner
                 // with a gap of defaultMargin and falls back to another side so it stays on the
@@ -425,6 +431,8 @@ namespace PPPrintScreen
 
                         _CaptureEntireScreenImagePath = FindAvailableFilePath(PrintScreenWindow.TargetFolder);
                         capture.Save(_CaptureEntireScreenImagePath, ImageFormat.Bmp);
+                        capture.Dispose();
+                        graphics.Dispose();
 
                         string CapFilePath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\SollaNo\\PPPrintScreen\\ScrCapture.ini";
                         IniFile CapFile = new IniFile(CapFilePath);

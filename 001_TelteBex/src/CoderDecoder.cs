@@ -39,27 +39,27 @@ namespace TelteBex {
                         }
                         break;
                     case EncoderType.DES:
-                        using (var myAes = new DESCryptoServiceProvider() { }) {
-                            myAes.GenerateIV(); // 產生亂碼初始向量
-                            this.IV = Convert.ToBase64String(myAes.IV);
-                            myAes.GenerateKey();// 產生亂碼金鑰
-                            this.Key = Convert.ToBase64String(myAes.Key);
+                        using (var myDes = new DESCryptoServiceProvider() { }) {
+                            myDes.GenerateIV(); // 產生亂碼初始向量
+                            this.IV = Convert.ToBase64String(myDes.IV);
+                            myDes.GenerateKey();// 產生亂碼金鑰
+                            this.Key = Convert.ToBase64String(myDes.Key);
                         }
                         break;
                     case EncoderType.RC2:
-                        using (var myAes = new RC2CryptoServiceProvider() { }) {
-                            myAes.GenerateIV(); // 產生亂碼初始向量
-                            this.IV = Convert.ToBase64String(myAes.IV);
-                            myAes.GenerateKey();// 產生亂碼金鑰
-                            this.Key = Convert.ToBase64String(myAes.Key);
+                        using (var myRC2 = new RC2CryptoServiceProvider() { }) {
+                            myRC2.GenerateIV(); // 產生亂碼初始向量
+                            this.IV = Convert.ToBase64String(myRC2.IV);
+                            myRC2.GenerateKey();// 產生亂碼金鑰
+                            this.Key = Convert.ToBase64String(myRC2.Key);
                         }
                         break;
                     case EncoderType.TripleDES:
-                        using (var myAes = new TripleDESCryptoServiceProvider() { }) {
-                            myAes.GenerateIV(); // 產生亂碼初始向量
-                            this.IV = Convert.ToBase64String(myAes.IV);
-                            myAes.GenerateKey();// 產生亂碼金鑰
-                            this.Key = Convert.ToBase64String(myAes.Key);
+                        using (var myTripleDes = new TripleDESCryptoServiceProvider() { }) {
+                            myTripleDes.GenerateIV(); // 產生亂碼初始向量
+                            this.IV = Convert.ToBase64String(myTripleDes.IV);
+                            myTripleDes.GenerateKey();// 產生亂碼金鑰
+                            this.Key = Convert.ToBase64String(myTripleDes.Key);
                         }
                         break;
                     case EncoderType.RSA:
@@ -77,7 +77,7 @@ namespace TelteBex {
             public byte[] Encrypt(EncoderType type, byte[] inputByteArray, UpdateProgressEventHandler progress_reporter = null) {
                 byte[] result = null;
                 if (progress_reporter != null)
-                    progress_reporter("加密中 ... ", "準備工作 ... ", new IntPtr((int)0));
+                    progress_reporter("加密中 ... ", "準備工作 ... ", new IntPtr(0));
                 try {
                     switch (type) {
                         case EncoderType.AES:
@@ -86,17 +86,17 @@ namespace TelteBex {
                                 byte[] key = Convert.FromBase64String(this.Key);
                                 byte[] IV = Convert.FromBase64String(this.IV);
                                 if (progress_reporter != null)
-                                    progress_reporter(null, "相關數據完成 ... ", new IntPtr((int)30));
+                                    progress_reporter(null, "相關數據完成 ... ", new IntPtr(30));
                                 using (MemoryStream msEncrypt = new MemoryStream()) {
                                     using (CryptoStream csEncrypt = new CryptoStream(msEncrypt, AES.CreateEncryptor(key, IV), CryptoStreamMode.Write)) {
                                         csEncrypt.Write(inputByteArray, 0, inputByteArray.Length);
                                         csEncrypt.FlushFinalBlock();
                                         if (progress_reporter != null)
-                                            progress_reporter(null, "加密數據完成 ... ", new IntPtr((int)70));
+                                            progress_reporter(null, "加密數據完成 ... ", new IntPtr(70));
                                     }
                                     result = msEncrypt.ToArray();
                                     if (progress_reporter != null)
-                                        progress_reporter(null, "加密工作完成 ... ", new IntPtr((int)100));
+                                        progress_reporter(null, "加密工作完成 ... ", new IntPtr(100));
                                 }
                             }
                             break;
@@ -110,11 +110,11 @@ namespace TelteBex {
                                         csEncrypt.Write(inputByteArray, 0, inputByteArray.Length);
                                         csEncrypt.FlushFinalBlock();
                                         if (progress_reporter != null)
-                                            progress_reporter(null, "加密數據完成 ... ", new IntPtr((int)70));
+                                            progress_reporter(null, "加密數據完成 ... ", new IntPtr(70));
                                     }
                                     result = msEncrypt.ToArray();
                                     if (progress_reporter != null)
-                                        progress_reporter(null, "加密工作完成 ... ", new IntPtr((int)100));
+                                        progress_reporter(null, "加密工作完成 ... ", new IntPtr(100));
                                 }
                             }
                             break;
@@ -128,11 +128,11 @@ namespace TelteBex {
                                         csEncrypt.Write(inputByteArray, 0, inputByteArray.Length);
                                         csEncrypt.FlushFinalBlock();
                                         if (progress_reporter != null)
-                                            progress_reporter(null, "加密數據完成 ... ", new IntPtr((int)70));
+                                            progress_reporter(null, "加密數據完成 ... ", new IntPtr(70));
                                     }
                                     result = msEncrypt.ToArray();
                                     if (progress_reporter != null)
-                                        progress_reporter(null, "加密工作完成 ... ", new IntPtr((int)100));
+                                        progress_reporter(null, "加密工作完成 ... ", new IntPtr(100));
                                 }
                             }
                             break;
@@ -146,11 +146,11 @@ namespace TelteBex {
                                         csEncrypt.Write(inputByteArray, 0, inputByteArray.Length);
                                         csEncrypt.FlushFinalBlock();
                                         if (progress_reporter != null)
-                                            progress_reporter(null, "加密數據完成 ... ", new IntPtr((int)70));
+                                            progress_reporter(null, "加密數據完成 ... ", new IntPtr(70));
                                     }
                                     result = msEncrypt.ToArray();
                                     if (progress_reporter != null)
-                                        progress_reporter(null, "加密工作完成 ... ", new IntPtr((int)100));
+                                        progress_reporter(null, "加密工作完成 ... ", new IntPtr(100));
                                 }
                             }
                             break;
@@ -160,7 +160,7 @@ namespace TelteBex {
                                 RSA.FromXmlString(this.Key);
                                 result = RSA.Encrypt(inputByteArray, false);
                                 if (progress_reporter != null)
-                                    progress_reporter(null, "加密工作完成 ... ", new IntPtr((int)100));
+                                    progress_reporter(null, "加密工作完成 ... ", new IntPtr(100));
                             }
                             break;
                         default:
@@ -186,7 +186,7 @@ namespace TelteBex {
             public byte[] Decrypt(EncoderType type, byte[] inputByteArray, UpdateProgressEventHandler progress_reporter = null) {
                 byte[] result = null;
                 if (progress_reporter != null)
-                    progress_reporter("解密中 ...", "準備工作 ... ", new IntPtr((int)0));
+                    progress_reporter("解密中 ...", "準備工作 ... ", new IntPtr(0));
                 try {
                     switch (type) {
                         case EncoderType.AES:
@@ -195,17 +195,17 @@ namespace TelteBex {
                                 byte[] key = Convert.FromBase64String(this.Key);
                                 byte[] IV = Convert.FromBase64String(this.IV);
                                 if (progress_reporter != null)
-                                    progress_reporter(null, "相關數據完成 ... ", new IntPtr((int)30));
-                                using (MemoryStream msEncrypt = new MemoryStream()) {
-                                    using (CryptoStream csEncrypt = new CryptoStream(msEncrypt, AES.CreateDecryptor(key, IV), CryptoStreamMode.Write)) {
-                                        csEncrypt.Write(inputByteArray, 0, inputByteArray.Length);
-                                        csEncrypt.FlushFinalBlock();
+                                    progress_reporter(null, "相關數據完成 ... ", new IntPtr(30));
+                                using (MemoryStream msDecrypt = new MemoryStream()) {
+                                    using (CryptoStream csDecrypt = new CryptoStream(msDecrypt, AES.CreateDecryptor(key, IV), CryptoStreamMode.Write)) {
+                                        csDecrypt.Write(inputByteArray, 0, inputByteArray.Length);
+                                        csDecrypt.FlushFinalBlock();
                                         if (progress_reporter != null)
-                                            progress_reporter(null, "解密數據完成 ... ", new IntPtr((int)70));
+                                            progress_reporter(null, "解密數據完成 ... ", new IntPtr(70));
                                     }
-                                    result = msEncrypt.ToArray();
+                                    result = msDecrypt.ToArray();
                                     if (progress_reporter != null)
-                                        progress_reporter(null, "解密工作完成 ... ", new IntPtr((int)100));
+                                        progress_reporter(null, "解密工作完成 ... ", new IntPtr(100));
                                 }
                             }
                             break;
@@ -214,16 +214,16 @@ namespace TelteBex {
                             using (DES) {
                                 byte[] key = Convert.FromBase64String(this.Key);
                                 byte[] IV = Convert.FromBase64String(this.IV);
-                                using (MemoryStream msEncrypt = new MemoryStream()) {
-                                    using (CryptoStream csEncrypt = new CryptoStream(msEncrypt, DES.CreateDecryptor(key, IV), CryptoStreamMode.Write)) {
-                                        csEncrypt.Write(inputByteArray, 0, inputByteArray.Length);
-                                        csEncrypt.FlushFinalBlock();
+                                using (MemoryStream msDecrypt = new MemoryStream()) {
+                                    using (CryptoStream csDecrypt = new CryptoStream(msDecrypt, DES.CreateDecryptor(key, IV), CryptoStreamMode.Write)) {
+                                        csDecrypt.Write(inputByteArray, 0, inputByteArray.Length);
+                                        csDecrypt.FlushFinalBlock();
                                         if (progress_reporter != null)
-                                            progress_reporter(null, "解密數據完成 ... ", new IntPtr((int)70));
+                                            progress_reporter(null, "解密數據完成 ... ", new IntPtr(70));
                                     }
-                                    result = msEncrypt.ToArray();
+                                    result = msDecrypt.ToArray();
                                     if (progress_reporter != null)
-                                        progress_reporter(null, "解密工作完成 ... ", new IntPtr((int)100));
+                                        progress_reporter(null, "解密工作完成 ... ", new IntPtr(100));
                                 }
                             }
                             break;
@@ -232,16 +232,16 @@ namespace TelteBex {
                             using (RC2) {
                                 byte[] key = Convert.FromBase64String(this.Key);
                                 byte[] IV = Convert.FromBase64String(this.IV);
-                                using (MemoryStream msEncrypt = new MemoryStream()) {
-                                    using (CryptoStream csEncrypt = new CryptoStream(msEncrypt, RC2.CreateDecryptor(key, IV), CryptoStreamMode.Write)) {
-                                        csEncrypt.Write(inputByteArray, 0, inputByteArray.Length);
-                                        csEncrypt.FlushFinalBlock();
+                                using (MemoryStream msDecrypt = new MemoryStream()) {
+                                    using (CryptoStream csDecrypt = new CryptoStream(msDecrypt, RC2.CreateDecryptor(key, IV), CryptoStreamMode.Write)) {
+                                        csDecrypt.Write(inputByteArray, 0, inputByteArray.Length);
+                                        csDecrypt.FlushFinalBlock();
                                         if (progress_reporter != null)
-                                            progress_reporter(null, "解密數據完成 ... ", new IntPtr((int)70));
+                                            progress_reporter(null, "解密數據完成 ... ", new IntPtr(70));
                                     }
-                                    result = msEncrypt.ToArray();
+                                    result = msDecrypt.ToArray();
                                     if (progress_reporter != null)
-                                        progress_reporter(null, "解密工作完成 ... ", new IntPtr((int)100));
+                                        progress_reporter(null, "解密工作完成 ... ", new IntPtr(100));
                                 }
                             }
                             break;
@@ -250,16 +250,16 @@ namespace TelteBex {
                             using (TripleDES) {
                                 byte[] key = Convert.FromBase64String(this.Key);
                                 byte[] IV = Convert.FromBase64String(this.IV);
-                                using (MemoryStream msEncrypt = new MemoryStream()) {
-                                    using (CryptoStream csEncrypt = new CryptoStream(msEncrypt, TripleDES.CreateDecryptor(key, IV), CryptoStreamMode.Write)) {
-                                        csEncrypt.Write(inputByteArray, 0, inputByteArray.Length);
-                                        csEncrypt.FlushFinalBlock();
+                                using (MemoryStream msDecrypt = new MemoryStream()) {
+                                    using (CryptoStream csDecrypt = new CryptoStream(msDecrypt, TripleDES.CreateDecryptor(key, IV), CryptoStreamMode.Write)) {
+                                        csDecrypt.Write(inputByteArray, 0, inputByteArray.Length);
+                                        csDecrypt.FlushFinalBlock();
                                         if (progress_reporter != null)
-                                            progress_reporter(null, "解密數據完成 ... ", new IntPtr((int)70));
+                                            progress_reporter(null, "解密數據完成 ... ", new IntPtr(70));
                                     }
-                                    result = msEncrypt.ToArray();
+                                    result = msDecrypt.ToArray();
                                     if (progress_reporter != null)
-                                        progress_reporter(null, "解密工作完成 ... ", new IntPtr((int)100));
+                                        progress_reporter(null, "解密工作完成 ... ", new IntPtr(100));
                                 }
                             }
                             break;
@@ -269,7 +269,7 @@ namespace TelteBex {
                                 RSA.FromXmlString(this.Key);
                                 result = RSA.Decrypt(inputByteArray, false);
                                 if (progress_reporter != null)
-                                    progress_reporter(null, "解密工作完成 ... ", new IntPtr((int)100));
+                                    progress_reporter(null, "解密工作完成 ... ", new IntPtr(100));
                             }
                             break;
                         default:

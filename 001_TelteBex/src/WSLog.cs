@@ -17,7 +17,7 @@ namespace TelteBex
 
         private static bool IsNeedWritelog(EnviObj envobj, LOG_LEVEL iLevel)
         {
-            if ((int)iLevel > (int)envobj.SystemLogLevel)
+            if (iLevel > envobj.SystemLogLevel)
                 return false;
 
             return true;
@@ -58,10 +58,8 @@ namespace TelteBex
                 {
                     try
                     {
-                        StreamWriter sw = null;
-                        sw = File.AppendText(sLogFileName);
-                        string prefix = "(str)";
-                        prefix = prefix.Replace("str", llLogLevel.ToString());
+                        StreamWriter sw = File.AppendText(sLogFileName);
+                        string prefix = "(" + llLogLevel.ToString() + ")";
                         sw.WriteLine("{0} {1} {2}", DateTime.Now.ToString("[yyyy/MM/dd HH:mm:ss:fff]"), prefix, LogStr);
                         sw.Flush();
                         if (sw != null) { sw.Close(); }

@@ -71,8 +71,7 @@ namespace TelteBex
             try
             {
                 byte[] content = coder.Encrypt(Type, inputContent, progress_reporter);
-                string finalString = Convert.ToBase64String(content);
-                encryptedStr = finalString;
+                encryptedStr = Convert.ToBase64String(content);
                 result.Reserved = "";
                 result.RetMsg = "";
                 result.RetCode = 0;
@@ -111,8 +110,7 @@ namespace TelteBex
             ServiceResult result = new ServiceResult();
             try
             {
-                byte[] deString = coder.Decrypt(Type, encryptedContent, progress_reporter);
-                decryptedContent = deString;
+                decryptedContent = coder.Decrypt(Type, encryptedContent, progress_reporter);
 
                 result.Reserved = "";
                 result.RetMsg = "";
@@ -210,9 +208,8 @@ namespace TelteBex
                     data = stream.ToArray();
                 }
 
-                byte[] encrypteData = coder.Encrypt(Type, data, progress_reporter);
-                string finalString = Convert.ToBase64String(encrypteData);
-                encryptedStr = finalString;
+                byte[] encryptedData = coder.Encrypt(Type, data, progress_reporter);
+                encryptedStr = Convert.ToBase64String(encryptedData);
                 result.Reserved = "";
                 result.RetMsg = "";
                 result.RetCode = 0;
@@ -251,7 +248,7 @@ namespace TelteBex
             if (_keyList == null) _keyList = new List<AppliableKey>();
             else _keyList.Clear();
 
-            StringBuilder all_conetnt = new StringBuilder();
+            StringBuilder allContent = new StringBuilder();
             string productId = null;
             string version = null;
             using (MemoryStream sourceMemFile = new MemoryStream(inputData, false))
@@ -276,7 +273,7 @@ namespace TelteBex
                                 _keyList.Add(ak);
                             }
 
-                            all_conetnt.AppendLine(line.Trim());
+                            allContent.AppendLine(line.Trim());
                         }
 
                         line = reader.ReadLine();
@@ -293,7 +290,7 @@ namespace TelteBex
                                 _keyList.Add(ak);
                             }
 
-                            all_conetnt.AppendLine(line.Trim());
+                            allContent.AppendLine(line.Trim());
                         }
                     }
 
@@ -314,7 +311,7 @@ namespace TelteBex
                     {
                         line = reader.ReadLine();
                         if (line == null) break;
-                        all_conetnt.AppendLine(line.Trim());
+                        allContent.AppendLine(line.Trim());
                         AppliableKey ak = new AppliableKey(line);
                         _keyList.Add(ak);
                     }
@@ -331,7 +328,7 @@ namespace TelteBex
                 }
             }
 
-            return all_conetnt.ToString();
+            return allContent.ToString();
         }
 
         public ServiceResult decryptFile(string encryptFile, out string decryptedStr, UpdateProgressEventHandler progress_reporter, bool bCheckHeader=true)
@@ -351,15 +348,14 @@ namespace TelteBex
                     fs.Close();
                 }
 
-                byte[] deString = coder.Decrypt(Type, data, progress_reporter);
+                byte[] decryptedData = coder.Decrypt(Type, data, progress_reporter);
 
-                using (MemoryStream decryptedMemFile = new MemoryStream(deString, false))
+                using (MemoryStream decryptedMemFile = new MemoryStream(decryptedData, false))
                 {
                     FileEncoding = Utility.GetEncoding(decryptedMemFile, ref bHasBom);
                 }
 
-                string finalString = ExtractContentFromBinData(deString, FileEncoding, bCheckHeader);
-                decryptedStr = finalString;
+                decryptedStr = ExtractContentFromBinData(decryptedData, FileEncoding, bCheckHeader);
 
                 result.Reserved = "";
                 result.RetMsg = "";

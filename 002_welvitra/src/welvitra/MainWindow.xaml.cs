@@ -48,7 +48,7 @@ namespace welvitra
         /// HWND_BROADCAST posts the message to every top-level window, which is how an abort request
         /// reaches the speaking instance. A start request goes to this process's own window only.
         /// </summary>
-        public const int HWND_BROADCAST = (int)0xffff;
+        public const int HWND_BROADCAST = 0xffff;
         public const int ACTIONTYPE_NONE = 0;
         public const int ACTIONTYPE_START_PLAYING_TTS = 1;
         public const int ACTIONTYPE_ABORT_PLAYING_TTS = 2;
@@ -298,7 +298,6 @@ namespace welvitra
                 g_MSBingTTSLangInfoList.Add(new MSBingTTSLangInfo("zh-TW", Gender.Female, @"Microsoft Server Speech Text to Speech Voice (zh-TW, Yating, Apollo)"));
                 g_MSBingTTSLangInfoList.Add(new MSBingTTSLangInfo("zh-TW", Gender.Female, @"Microsoft Server Speech Text to Speech Voice (zh-TW, HanHanRUS)"));
                 g_MSBingTTSLangInfoList.Add(new MSBingTTSLangInfo("zh-TW", Gender.Male, @"Microsoft Server Speech Text to Speech Voice (zh-TW, Zhiwei, Apollo)"));
-                Int32 nLangInfoCount = g_MSBingTTSLangInfoList.Count;
 
                 // The audio is written to a fixed name in the user's Documents folder. It is
                 // shared by every run and deleted after playback ends or is aborted.

@@ -84,14 +84,11 @@ namespace PPPrintScreen
 
         private DispatcherTimer delayCaptureTimer;
 
-        /// <summary>
-        /// wParam 0 is the same value as SCRCAP_DICT_MODE_EXIT.
-        /// </summary>
         public void ForcelyExitPPScrCapExe()
         {
             if (g_bEnableEntireScreenCaptured)
             {
-                PostMessage(g_intptrClientHwnd, NOTIFY_FROM_PPSCRCAP, 0, 0);
+                PostMessage(g_intptrClientHwnd, NOTIFY_FROM_PPSCRCAP, SCRCAP_DICT_MODE_EXIT, 0);
             }
 
             DialogResult = false;
@@ -204,14 +201,11 @@ namespace PPPrintScreen
         /// </summary>
         private String FindAvailableFilePath(string folder)
         {
-            int index = 0;
             string retPath = null;
 
             do
             {
                 retPath = folder + "\\ScreenShot_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".bmp";
-
-                index++;
             }
             while (System.IO.File.Exists(retPath));
 
@@ -324,72 +318,72 @@ namespace PPPrintScreen
             {
                 OptionPanel.UpdateLayout();
 
-                Point MouseUp = e.GetPosition(this);
-                MouseUp.X = Math.Max(0, MouseUp.X);
-                MouseUp.Y = Math.Max(0, MouseUp.Y);
+                Point mouseUpPos = e.GetPosition(this);
+                mouseUpPos.X = Math.Max(0, mouseUpPos.X);
+                mouseUpPos.Y = Math.Max(0, mouseUpPos.Y);
 
                 // The OK/Cancel panel is placed by drag direction. It goes near the release corner
                 // with a gap of defaultMargin and falls back to another side so it stays on the
                 // primary screen. Example: releasing up-left at (300,20) fails 20 > 45, so the
                 // panel goes left at (135,20).
-                if ((MouseUp.X < mouseDownPos.X) && (MouseUp.Y < mouseDownPos.Y))
+                if ((mouseUpPos.X < mouseDownPos.X) && (mouseUpPos.Y < mouseDownPos.Y))
                 {
-                    if (MouseUp.Y > (PrintScreenWindow.defaultMargin + OptionPanel.Height))
+                    if (mouseUpPos.Y > (PrintScreenWindow.defaultMargin + OptionPanel.Height))
                     {
-                        OptionPanel.Margin = new Thickness(MouseUp.X, MouseUp.Y - PrintScreenWindow.defaultMargin - OptionPanel.Height, 0, 0);
+                        OptionPanel.Margin = new Thickness(mouseUpPos.X, mouseUpPos.Y - PrintScreenWindow.defaultMargin - OptionPanel.Height, 0, 0);
                     }
-                    else if (MouseUp.X > (PrintScreenWindow.defaultMargin + OptionPanel.Width))
+                    else if (mouseUpPos.X > (PrintScreenWindow.defaultMargin + OptionPanel.Width))
                     {
-                        OptionPanel.Margin = new Thickness(MouseUp.X - PrintScreenWindow.defaultMargin - OptionPanel.Width, MouseUp.Y, 0, 0);
+                        OptionPanel.Margin = new Thickness(mouseUpPos.X - PrintScreenWindow.defaultMargin - OptionPanel.Width, mouseUpPos.Y, 0, 0);
                     }
                     else
                     {
-                        OptionPanel.Margin = new Thickness(MouseUp.X + PrintScreenWindow.defaultMargin, MouseUp.Y + PrintScreenWindow.defaultMargin, 0, 0);
+                        OptionPanel.Margin = new Thickness(mouseUpPos.X + PrintScreenWindow.defaultMargin, mouseUpPos.Y + PrintScreenWindow.defaultMargin, 0, 0);
                     }
                 }
-                else if (MouseUp.X < mouseDownPos.X)
+                else if (mouseUpPos.X < mouseDownPos.X)
                 {
-                    if (((MouseUp.Y + PrintScreenWindow.defaultMargin + OptionPanel.Height) < SystemParameters.PrimaryScreenHeight))
+                    if (((mouseUpPos.Y + PrintScreenWindow.defaultMargin + OptionPanel.Height) < SystemParameters.PrimaryScreenHeight))
                     {
-                        OptionPanel.Margin = new Thickness(MouseUp.X, MouseUp.Y + PrintScreenWindow.defaultMargin, 0, 0);
+                        OptionPanel.Margin = new Thickness(mouseUpPos.X, mouseUpPos.Y + PrintScreenWindow.defaultMargin, 0, 0);
                     }
-                    else if (MouseUp.X > (PrintScreenWindow.defaultMargin + OptionPanel.Width))
+                    else if (mouseUpPos.X > (PrintScreenWindow.defaultMargin + OptionPanel.Width))
                     {
-                        OptionPanel.Margin = new Thickness(MouseUp.X - PrintScreenWindow.defaultMargin - OptionPanel.Width, MouseUp.Y - PrintScreenWindow.defaultMargin - OptionPanel.Height, 0, 0);
+                        OptionPanel.Margin = new Thickness(mouseUpPos.X - PrintScreenWindow.defaultMargin - OptionPanel.Width, mouseUpPos.Y - PrintScreenWindow.defaultMargin - OptionPanel.Height, 0, 0);
                     }
                     else
                     {
-                        OptionPanel.Margin = new Thickness(MouseUp.X + PrintScreenWindow.defaultMargin, MouseUp.Y - PrintScreenWindow.defaultMargin - OptionPanel.Height, 0, 0);
+                        OptionPanel.Margin = new Thickness(mouseUpPos.X + PrintScreenWindow.defaultMargin, mouseUpPos.Y - PrintScreenWindow.defaultMargin - OptionPanel.Height, 0, 0);
                     }
                 }
-                else if (MouseUp.Y < mouseDownPos.Y)
+                else if (mouseUpPos.Y < mouseDownPos.Y)
                 {
-                    if (MouseUp.Y > (PrintScreenWindow.defaultMargin + OptionPanel.Height))
+                    if (mouseUpPos.Y > (PrintScreenWindow.defaultMargin + OptionPanel.Height))
                     {
-                        OptionPanel.Margin = new Thickness(MouseUp.X - OptionPanel.Width, MouseUp.Y - PrintScreenWindow.defaultMargin - OptionPanel.Height, 0, 0);
+                        OptionPanel.Margin = new Thickness(mouseUpPos.X - OptionPanel.Width, mouseUpPos.Y - PrintScreenWindow.defaultMargin - OptionPanel.Height, 0, 0);
                     }
-                    else if ((MouseUp.X + PrintScreenWindow.defaultMargin + OptionPanel.Width) < SystemParameters.PrimaryScreenWidth)
+                    else if ((mouseUpPos.X + PrintScreenWindow.defaultMargin + OptionPanel.Width) < SystemParameters.PrimaryScreenWidth)
                     {
-                        OptionPanel.Margin = new Thickness(MouseUp.X + PrintScreenWindow.defaultMargin, MouseUp.Y, 0, 0);
+                        OptionPanel.Margin = new Thickness(mouseUpPos.X + PrintScreenWindow.defaultMargin, mouseUpPos.Y, 0, 0);
                     }
                     else
                     {
-                        OptionPanel.Margin = new Thickness(MouseUp.X - PrintScreenWindow.defaultMargin - OptionPanel.Width, MouseUp.Y + PrintScreenWindow.defaultMargin, 0, 0);
+                        OptionPanel.Margin = new Thickness(mouseUpPos.X - PrintScreenWindow.defaultMargin - OptionPanel.Width, mouseUpPos.Y + PrintScreenWindow.defaultMargin, 0, 0);
                     }
                 }
                 else
                 {
-                    if ((MouseUp.Y + PrintScreenWindow.defaultMargin + OptionPanel.Height) < SystemParameters.PrimaryScreenHeight)
+                    if ((mouseUpPos.Y + PrintScreenWindow.defaultMargin + OptionPanel.Height) < SystemParameters.PrimaryScreenHeight)
                     {
-                        OptionPanel.Margin = new Thickness(MouseUp.X - OptionPanel.Width, MouseUp.Y + PrintScreenWindow.defaultMargin, 0, 0);
+                        OptionPanel.Margin = new Thickness(mouseUpPos.X - OptionPanel.Width, mouseUpPos.Y + PrintScreenWindow.defaultMargin, 0, 0);
                     }
-                    else if ((MouseUp.X + PrintScreenWindow.defaultMargin + OptionPanel.Width) < SystemParameters.PrimaryScreenWidth)
+                    else if ((mouseUpPos.X + PrintScreenWindow.defaultMargin + OptionPanel.Width) < SystemParameters.PrimaryScreenWidth)
                     {
-                        OptionPanel.Margin = new Thickness(MouseUp.X + PrintScreenWindow.defaultMargin, MouseUp.Y - OptionPanel.Height, 0, 0);
+                        OptionPanel.Margin = new Thickness(mouseUpPos.X + PrintScreenWindow.defaultMargin, mouseUpPos.Y - OptionPanel.Height, 0, 0);
                     }
                     else
                     {
-                        OptionPanel.Margin = new Thickness(MouseUp.X - PrintScreenWindow.defaultMargin - OptionPanel.Width, MouseUp.Y - PrintScreenWindow.defaultMargin - OptionPanel.Height, 0, 0);
+                        OptionPanel.Margin = new Thickness(mouseUpPos.X - PrintScreenWindow.defaultMargin - OptionPanel.Width, mouseUpPos.Y - PrintScreenWindow.defaultMargin - OptionPanel.Height, 0, 0);
                     }
                 }
 
@@ -466,25 +460,25 @@ namespace PPPrintScreen
                     }//if (g_bEnableEntireScreenCaptured)
                     else
                     {
-                        int diffX = (int)(MouseUp.X - mouseDownPos.X);
-                        int diffY = (int)(MouseUp.Y - mouseDownPos.Y);
+                        int diffX = (int)(mouseUpPos.X - mouseDownPos.X);
+                        int diffY = (int)(mouseUpPos.Y - mouseDownPos.Y);
 
                         if (diffY > 0)
                         {
-                            HorizontalLine.Margin = new System.Windows.Thickness(0, MouseUp.Y, 0, 0);
+                            HorizontalLine.Margin = new System.Windows.Thickness(0, mouseUpPos.Y, 0, 0);
                         }
                         else
                         {
-                            HorizontalLine.Margin = new System.Windows.Thickness(0, MouseUp.Y - 1, 0, 0);
+                            HorizontalLine.Margin = new System.Windows.Thickness(0, mouseUpPos.Y - 1, 0, 0);
                         }
 
                         if (diffX > 0)
                         {
-                            VerticalLine.Margin = new System.Windows.Thickness(MouseUp.X, 0, 0, 0);
+                            VerticalLine.Margin = new System.Windows.Thickness(mouseUpPos.X, 0, 0, 0);
                         }
                         else
                         {
-                            VerticalLine.Margin = new System.Windows.Thickness(MouseUp.X - 1, 0, 0, 0);
+                            VerticalLine.Margin = new System.Windows.Thickness(mouseUpPos.X - 1, 0, 0, 0);
                         }
 
                         // In normal mode nothing is saved yet; the capture waits for OK. A

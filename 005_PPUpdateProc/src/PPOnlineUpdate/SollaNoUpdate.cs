@@ -51,7 +51,7 @@ namespace PPOnlineUpdate
             mainWnd = window;
             if (m_IsSetOnOptionModify == false && GetMainWin() != null)
             {
-                if (GetMainWin() != null && GetMainWin() != null)
+                if (GetMainWin() != null)
                 {
                     m_IsSetOnOptionModify = true;
                     GetMainWin().OnOnlineUpdateOptionModify += new EventHandler(OnOnlineUpdateOptionModify);
@@ -142,7 +142,7 @@ namespace PPOnlineUpdate
             m_Update = new Class_PPLiveUpdate();
             if (m_Update != null)
             {
-                string executablePath = (m_ExecutablePath.EndsWith("\\") == true) ? (string)m_ExecutablePath : (string)(m_ExecutablePath + "\\");
+                string executablePath = (m_ExecutablePath.EndsWith("\\") == true) ? m_ExecutablePath : (m_ExecutablePath + "\\");
                 string consolePPUpdateExe = executablePath + "ConsolePPUpdate" + ".exe";
 
                 m_Update.m_ID = PPUpdateProc.App.ProductID;
@@ -328,14 +328,14 @@ namespace PPOnlineUpdate
                                     {
                                         tmpMessage = iniInfo.m_MessageLst.datas[0].memo;
 
-                                        int configlangID = (int)PPUpdateProc.PPI18N.LangEnumToLangID((PPUpdateProc.PPI18N.Lang)(int)PPUpdateProc.App.langID);
-                                        int ContainsMemo;
+                                        int configlangID = PPUpdateProc.PPI18N.LangEnumToLangID((PPUpdateProc.PPI18N.Lang)PPUpdateProc.App.langID);
+                                        int memoLangID;
                                         bool FindLang = false;
                                         //First, look for the language that is the same as the configured language ID
                                         for (int i = 0; i < count; i++)
                                         {
-                                            ContainsMemo = (int)new Int32Converter().ConvertFromString(iniInfo.m_MessageLst.datas[i].language_code);
-                                            if (configlangID == ContainsMemo)
+                                            memoLangID = (int)new Int32Converter().ConvertFromString(iniInfo.m_MessageLst.datas[i].language_code);
+                                            if (configlangID == memoLangID)
                                             {
                                                 tmpMessage = iniInfo.m_MessageLst.datas[i].memo;
                                                 FindLang = true;
@@ -346,8 +346,8 @@ namespace PPOnlineUpdate
                                             //Second, if couldn't find the same language, use the English source.
                                             for (int i = 0; i < count; i++)
                                             {
-                                                ContainsMemo = (int)new Int32Converter().ConvertFromString(iniInfo.m_MessageLst.datas[i].language_code);
-                                                if (1033 == ContainsMemo)
+                                                memoLangID = (int)new Int32Converter().ConvertFromString(iniInfo.m_MessageLst.datas[i].language_code);
+                                                if (1033 == memoLangID)
                                                 {
                                                     tmpMessage = iniInfo.m_MessageLst.datas[i].memo;
                                                 }

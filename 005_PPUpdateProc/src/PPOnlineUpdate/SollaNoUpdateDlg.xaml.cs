@@ -153,7 +153,7 @@ namespace PPOnlineUpdate
         {
             if (GetMainWin() != null)
             {
-                mOnlineUpdateData = ((MainWindow)Application.Current.MainWindow).GetApplyUpdateSetting();
+                mOnlineUpdateData = GetMainWin().GetApplyUpdateSetting();
             }
         }
 

@@ -72,9 +72,6 @@ namespace PPUpdateProc
         public MainWindow()
         {
             InitializeComponent();
-
-            IniFile ini = new IniFile(AppDomain.CurrentDomain.BaseDirectory + "\\PPUpdateProc.ini");
-            string captionStr = ini.IniReadValue("App", "WindowCaption");
         }
 
         #region UpdateService
@@ -102,7 +99,7 @@ namespace PPUpdateProc
             this.Title = App.ProductID + "_PPUPDATE_WND";
 
             PPI18N i18n = this.FindResource("Lang") as PPI18N;
-            i18n.SetLang((PPUpdateProc.PPI18N.Lang)(int)App.langID);
+            i18n.SetLang((PPUpdateProc.PPI18N.Lang)App.langID);
 
             PPOnlineUpdate.OnlineUpdateData setting = (PPOnlineUpdate.OnlineUpdateData)this.FindResource("UpdateConfig");
             PPOnlineUpdate.OnlineUpdateData gotData = UserDataUtil.LoadOnlineUpdateSetting();
